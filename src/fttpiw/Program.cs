@@ -10,7 +10,7 @@ namespace fttpiw
     {
         private const string APP_VER = "v1.02";
 
-        private static readonly string SYSTEM_DIR = Directory.GetCurrentDirectory() + @"\";
+        private static readonly string SYSTEM_DIR = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
         private static readonly string INI_FILE_PATH = SYSTEM_DIR + @"fttpiw.ini";
 
         private static FTDI ftdev = null;
