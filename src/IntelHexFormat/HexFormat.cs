@@ -137,14 +137,15 @@ namespace IntelHexFormat
 
                 // データレコード生成
                 length = Math.Min(recordBytes, datas.Length-i);
-                // An odd tail length leaves a single byte that is not checked, and BuildDataRecord
-                // then returns null for it, so a buffer of odd length fails.
                 for (int j=length-2;0<=j; j -= 2)
                 {
                     if ( (datas[i+j] & datas[i+j+1])!=0xFF)
                         break;
                     length -= 2;     // 最後の2byte離反に0xff0xffが指定されていたら本レコードの長さを減らす。
                 }
+                // An odd length leaves a first byte that no pair covers; a lone 0xFF makes no record.
+                if (length == 1 && datas[i] == 0xFF)
+                    length = 0;
                 if (length == 0)
                     continue;        // このレコードは作らない。
 

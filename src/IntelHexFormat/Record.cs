@@ -133,8 +133,8 @@ namespace IntelHexFormat
         }
 
         /// <summary>
-        /// Trims trailing 0xFF 0xFF pairs, so an all-0xFF slice gives null; an odd or under-2-byte
-        /// length also gives null.
+        /// Trims trailing 0xFF 0xFF pairs, so an all-0xFF slice of even length gives null; an empty
+        /// slice also gives null.
         /// </summary>
         public static string BuildDataRecord(short adrs, byte[] dataBytes, int idxStart, int length)
         {
@@ -142,7 +142,7 @@ namespace IntelHexFormat
             if (MAX_DATACOUNT < adjustLength)
                 adjustLength = MAX_DATACOUNT;
 
-            if (adjustLength < 2 || (adjustLength % 2) == 1)
+            if (adjustLength < 1)
                 return null;
 
             for (int i=adjustLength-2;0<=i; i-=2)

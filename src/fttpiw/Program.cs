@@ -243,7 +243,7 @@ namespace fttpiw
 
             // The pause is skipped under -gui so a calling program is not blocked on a key press.
             if ( (App.exitPause == EPause.Usually)
-                || ((App.exitPause == EPause.ErrorOccur)&&(ErrorObj.isError)) )
+                || ((App.exitPause == EPause.ErrorOccur)&&(code != ErrorCode.NormalTermination)) )
             {
                 if (!App.isGui)
                 {
@@ -840,8 +840,8 @@ namespace fttpiw
             if ((!App.options.Contains("-v-")) && (0 < byteLength))
             {
                 Console.Write("Verify flash memory ...");
-                // Only the trimmed range is read back. The returned array is indexed by absolute
-                // address, the same as the write buffer.
+                // Only the trimmed range is read back. The returned array starts at startAdrs,
+                // while the write buffer is indexed by absolute address.
                 byte[] readBayes = tpiWriter.ReadProgramMemory(startAdrs, byteLength);
                 if (readBayes == null)
                 {
@@ -936,10 +936,10 @@ namespace fttpiw
             int remise = 0;
             for (int i = startAdrs; i < (startAdrs + length); i++)
             {
-                if (writeBuf[i] != readBytes[i])
+                if (writeBuf[i] != readBytes[i - startAdrs])
                 {
                     remise++;
-                    Console.WriteLine("Address WW-RR : {0:X4} {1:X2}-{2:X2}", i, writeBuf[i], readBytes[i]);
+                    Console.WriteLine("Address WW-RR : {0:X4} {1:X2}-{2:X2}", i, writeBuf[i], readBytes[i - startAdrs]);
                 }
             }
 

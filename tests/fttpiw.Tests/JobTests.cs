@@ -139,13 +139,16 @@ namespace fttpiw.Tests
         }
 
         [Fact]
-        public void VerifyOnlyListsMismatches()
+        public void VerifyPastAddressZero()
         {
-            this.WriteAB();
-            Assert.Equal(0, this.Run(this.fttpiw.WriteFile("c.hex", ":020000000102FB", END), "-v"));
+            Assert.Equal(0, this.Run(this.fttpiw.WriteFile("p.hex", ":08004000010203040506070894", END)));
+            Assert.Contains("Flash memory write 8byte", this.Output);
+            Assert.Contains("->Verify OK", this.Output);
+
+            Assert.Equal(0, this.Run(this.fttpiw.WriteFile("q.hex", ":020040001102AB", END), "-v"));
             Assert.DoesNotContain("Flash memory write", this.Output);
-            Assert.Contains("Address WW-RR : 0000 01-0A", this.Output);
-            Assert.Contains("Address WW-RR : 0001 02-C0", this.Output);
+            Assert.Contains("Address WW-RR : 0040 11-01", this.Output);
+            Assert.DoesNotContain("Address WW-RR : 0041", this.Output);
             Assert.Contains("->Verify NG", this.Output);
         }
 
@@ -227,6 +230,25 @@ namespace fttpiw.Tests
             Assert.Equal(new[] { A_HEX, B_HEX, END }, this.Records());
         }
 
+        [Theory]
+        [InlineData("-rp5", 5)]
+        [InlineData("-rp0", 255)]
+        public void FlashAsIntelHexRecordsOfAnySize(string option, int count)
+        {
+            this.WriteAB();
+            Assert.Equal(0, this.Run(option));
+
+            string[] records = this.Records();
+            Assert.Equal(END, records[^1]);
+            Assert.All(records[..^1], r => Assert.InRange(System.Convert.ToInt32(r.Substring(1, 2), 16), 1, count));
+            byte[] flash = new byte[1024], expected = new byte[1024];
+            System.Array.Fill(flash, (byte)0xFF);
+            System.Array.Fill(expected, (byte)0xFF);
+            IntelHexFormat.HexFormat.WriteToBuffer(records, flash);
+            IntelHexFormat.HexFormat.WriteToBuffer(new[] { A_HEX, B_HEX, END }, expected);
+            Assert.Equal(expected, flash);
+        }
+
         [Fact]
         public void PinsRemappedToMatchingWiring()
         {
@@ -240,6 +262,16 @@ namespace fttpiw.Tests
         {
             Assert.Equal(0, this.Run("-gt0", "-r"));
             Assert.Contains("Signature byte = 1E 90 03", this.Output);
+        }
+
+        [Fact]
+        public void PauseOnErrorOnlyUnderW1()
+        {
+            Assert.Equal(16, this.fttpiw.RunInTerminal("-txyz", "-r", "-w1", "-ftl0", "-ftw0"));
+            Assert.Contains("Press any key.", this.Output);
+
+            Assert.Equal(0, this.fttpiw.RunInTerminal("-r", "-w1", "-ftl0", "-ftw0"));
+            Assert.DoesNotContain("Press any key.", this.Output);
         }
 
         private string[] Records()
