@@ -292,15 +292,16 @@ namespace FTD2XX_NET
             if (i < 0 || this.memory.Length <= i)
                 return;
 
+            int flash = FLASH - MEM_BASE;
             if (this.nvmCommand == 0x10)            // CHIP_ERASE
             {
-                Array.Fill(this.memory, (byte)0xFF, FLASH - MEM_BASE, this.memory.Length - (FLASH - MEM_BASE));
+                Array.Fill(this.memory, (byte)0xFF, flash, this.memory.Length - flash);
                 this.memory[LOCK - MEM_BASE] = 0xFF;
             }
             else if (this.nvmCommand == 0x14)       // SECTION_ERASE
             {
                 if (FLASH <= adrs)
-                    Array.Fill(this.memory, (byte)0xFF, FLASH - MEM_BASE, this.memory.Length - (FLASH - MEM_BASE));
+                    Array.Fill(this.memory, (byte)0xFF, flash, this.memory.Length - flash);
                 else
                     this.memory[CONFIG - MEM_BASE] = 0xFF;
             }

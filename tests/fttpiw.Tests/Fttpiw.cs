@@ -15,7 +15,17 @@ namespace fttpiw.Tests
         public string Pins = null;
         public string Output;
 
-        public string ChipFile => Path.Combine(this.Dir, "chip.bin");
+        private string ChipFile => Path.Combine(this.Dir, "chip.bin");
+
+        /// <summary>
+        /// Writes bytes into the chip file at an offset from 0x3F00, e.g. 0xC0 for the signature.
+        /// </summary>
+        public void PatchChip(int offset, params byte[] bytes)
+        {
+            byte[] chip = File.ReadAllBytes(this.ChipFile);
+            bytes.CopyTo(chip, offset);
+            File.WriteAllBytes(this.ChipFile, chip);
+        }
 
         public string WriteFile(string name, params string[] lines)
         {
@@ -56,13 +66,18 @@ namespace fttpiw.Tests
                         p.StandardInput.Flush();
                     }
                 };
+                p.ErrorDataReceived += (s, e) =>
+                {
+                    lock (output)
+                        output.AppendLine(e.Data);
+                };
                 p.Start();
                 p.BeginOutputReadLine();
-                string errors = p.StandardError.ReadToEnd();
+                p.BeginErrorReadLine();
                 if (!p.WaitForExit(60000))
                     p.Kill(true);
                 p.WaitForExit();
-                this.Output = output.ToString() + errors;
+                this.Output = output.ToString();
                 return p.ExitCode;
             }
         }

@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -95,10 +94,7 @@ namespace fttpiw.Tests
             Assert.Contains("Flash memory size = 512byte (16byte x 32page)", this.Output);
 
             // Another chip: the signature of an ATtiny5 in the chip file.
-            byte[] chip = File.ReadAllBytes(this.fttpiw.ChipFile);
-            chip[0xC1] = 0x8F;
-            chip[0xC2] = 0x09;
-            File.WriteAllBytes(this.fttpiw.ChipFile, chip);
+            this.fttpiw.PatchChip(0xC1, 0x8F, 0x09);
             Assert.Equal(0, this.Run("-r"));
             Assert.Contains("Target device = ATtiny5", this.Output);
         }
@@ -213,9 +209,7 @@ namespace fttpiw.Tests
         public void FuseInfoAndCalibrationByte()
         {
             Assert.Equal(0, this.Run("-r"));
-            byte[] chip = File.ReadAllBytes(this.fttpiw.ChipFile);
-            chip[0x80] = 42;
-            File.WriteAllBytes(this.fttpiw.ChipFile, chip);
+            this.fttpiw.PatchChip(0x80, 42);
 
             Assert.Equal(0, this.Run("-rf"));
             Assert.Contains("Low: -----111 (FF)", this.Output);
