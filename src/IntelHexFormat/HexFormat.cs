@@ -58,10 +58,8 @@ namespace IntelHexFormat
                         if (Record.DataCount == 0)
                             continue;
 
-                        // Both values are below 0x10000 for a given segment, but a negative short
-                        // Adrs above 0x7FFF gives a negative index that the length check misses;
-                        // the catch then reports it.
-                        int adrs = offsetAdrs + Record.Adrs;
+                        // Adrs is a short; read as unsigned, addresses from 0x8000 up keep their value.
+                        int adrs = offsetAdrs + (ushort)Record.Adrs;
                         for (int i = 0; i < Record.DataCount; i++)
                         {
                             if (writeBuf.Length <= adrs)
@@ -105,7 +103,7 @@ namespace IntelHexFormat
         /// </summary>
         public static string[] ByteArrayToHexFormat(byte[] datas, int dataCount)
         {
-            if (datas == null || (MAX_DATA_SIZE < datas.Length))
+            if (datas == null || (MAX_DATA_SIZE < datas.Length - 1))
                 return null;
             if (dataCount <= 0 || Record.MAX_DATACOUNT < dataCount)
                 dataCount = Record.MAX_DATACOUNT;
@@ -124,9 +122,10 @@ namespace IntelHexFormat
                 adrs = i % 0x10000;
                 
                 // セグメントレコード生成
-                if (adrs == 0 && 0 < i )
+                // The first record in a new 64 KiB block starts below recordBytes in it.
+                if (adrs < recordBytes && 0 < i )
                 {
-                    segmentRecord = Record.BuildSegmentRecord(i);
+                    segmentRecord = Record.BuildSegmentRecord(i - adrs);
                     if (segmentRecord == null)
                     {
                         HFErrorReport.Set("Segment record error."+string.Format(" 0x{0:X}", i), null);

@@ -19,14 +19,16 @@ namespace fttpiw.Tests
         [Fact]
         public void HexRecordsFillTheBufferAtTheirAddresses()
         {
-            var buf = new byte[0x10020];
-            // The segment record moves the next data record to 0x10000; nothing after the end record is read.
-            int count = HexFormat.WriteToBuffer(new[] { ":020000000AC034", ":020000021000EC", ":02001000AABB89", END, "not a record" }, buf);
+            var buf = new byte[0x18002];
+            // The segment record moves the next data records to 0x10000, those from 0x8000 up too;
+            // nothing after the end record is read.
+            int count = HexFormat.WriteToBuffer(new[] { ":020000000AC034", ":020000021000EC", ":02001000AABB89", ":02800000CCDDD5", END, "not a record" }, buf);
 
             Assert.False(HFErrorReport.IsError);
-            Assert.Equal(4, count);
+            Assert.Equal(6, count);
             Assert.Equal(new byte[] { 0x0A, 0xC0 }, buf[0..2]);
             Assert.Equal(new byte[] { 0xAA, 0xBB }, buf[0x10010..0x10012]);
+            Assert.Equal(new byte[] { 0xCC, 0xDD }, buf[0x18000..0x18002]);
         }
 
         [Theory]
@@ -65,6 +67,19 @@ namespace fttpiw.Tests
             datas[0x10001] = 0xC0;
 
             Assert.Equal(new[] { ":020000021000EC", ":020000000AC034", END }, HexFormat.ByteArrayToHexFormat(datas));
+        }
+
+        [Fact]
+        public void HexRecordsOfAnySizeReadBackPastSegmentStart()
+        {
+            // 255-byte records never start at 0x10000, yet the data past it keeps its address.
+            var datas = new byte[0x10200];
+            for (int i = 0; i < datas.Length; i++)
+                datas[i] = (byte)(i % 251);
+            var buf = new byte[datas.Length];
+
+            Assert.Equal(datas.Length, HexFormat.WriteToBuffer(HexFormat.ByteArrayToHexFormat(datas, 255), buf));
+            Assert.Equal(datas, buf);
         }
 
         [Fact]
