@@ -400,6 +400,13 @@ namespace TPIWriterLib
         {
             bool isOk = true;
 
+            // An odd-length image gets an erased high byte, so every word has two bytes.
+            if ((datas.Length % 2) == 1)
+            {
+                Array.Resize(ref datas, datas.Length + 1);
+                datas[datas.Length - 1] = 0xFF;
+            }
+
             //フラッシュメモリのデータを消去する
             if (!this.SectionErase(0x4000))
                 return false;
@@ -431,7 +438,7 @@ namespace TPIWriterLib
             while(i<datas.Length && isOk!=false)
             {
                 // Words of 0xFF 0xFF are skipped because erase leaves them set, and the pointer is
-                // reloaded before the next write; an odd-length buffer reads past its end here.
+                // reloaded before the next write.
                 if (datas[i] == 0xff && datas[i+1]==0xff)
                 {
                     i += 2;
