@@ -228,9 +228,13 @@ namespace fttpiw
             // target is left in a defined state. Afterwards only the reset bit stays an output.
             if ((ftdev != null)&&(ftdev.IsOpen))
             {
-                tpiWriter.ProgrammingDisable();
-                tpiWriter.SetPortBits(0);
-                tpiWriter.BufferClear();
+                // The writer does not exist yet when the FT232 initialization fails.
+                if (tpiWriter != null)
+                {
+                    tpiWriter.ProgrammingDisable();
+                    tpiWriter.SetPortBits(0);
+                    tpiWriter.BufferClear();
+                }
 
                 byte resetBit = TPIWriter.GetBitBangResetBit();
 
@@ -959,7 +963,7 @@ namespace fttpiw
                 // written byte is 0xFE.
                 byte writeByte = (byte)(App.fuseLo | ~avrdev.FuseMask.Lo);
                 String titleMes = ((App.options.Contains("-v")) ? "Verify" : "Write")
-                                + String.Format(" fuse byte : {0} (-FL{1} 0x{2:X2})",
+                                + String.Format(" fuse byte : Bits = {0} (-FL{1} 0x{2:X2})",
                                     ByteToStrBits(writeByte), ByteToStrBits(App.fuseLo), App.fuseLo);
 
                 Console.WriteLine(titleMes);

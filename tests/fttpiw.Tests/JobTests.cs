@@ -173,15 +173,17 @@ namespace fttpiw.Tests
         public void FuseByte()
         {
             Assert.Equal(0, this.Run("-fl00000110"));
-            Assert.Contains("Write fuse byte : 11111110 (-FL00000110 0x06)", this.Output);
+            Assert.Contains("Write fuse byte : Bits = 11111110 (-FL00000110 0x06)", this.Output);
             Assert.DoesNotContain("->Verify NG", this.Output);
 
             Assert.Equal(0, this.Run("-flFE", "-v"));
-            Assert.Contains("Verify fuse byte : 11111110 (-FL11111110 0xFE)", this.Output);
+            Assert.Contains("Verify fuse byte : Bits = 11111110 (-FL11111110 0xFE)", this.Output);
             Assert.Contains("->Verify OK", this.Output);
 
+            // The read bits stand under the written ones.
             Assert.Equal(0, this.Run("-fl07", "-v"));
-            Assert.Contains("->Verify NG : Read =", this.Output);
+            Assert.Contains("Verify fuse byte : Bits = 11111111 (-FL00000111 0x07)" + System.Environment.NewLine
+                            + "->Verify NG : Read =      -----110", this.Output);
         }
 
         [Fact]
