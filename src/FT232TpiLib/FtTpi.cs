@@ -191,7 +191,7 @@ namespace FT232TpiLib
         {
            byte[] writeBuf = ConvertToFtWriteFormat(srcBitArray);
 
-            uint readSz = 0;
+            uint sentSz = 0;
             uint total = (uint)writeBuf.Length;
             uint WriteSz = 0;
 
@@ -199,20 +199,20 @@ namespace FT232TpiLib
             for (int i=0; i<10; i++)
             {
                 // 送信
-                IsFtError = !(ftdev.Write(writeBuf, writeBuf.Length, ref readSz) == FTDI.FT_STATUS.FT_OK);
+                IsFtError = !(ftdev.Write(writeBuf, writeBuf.Length, ref sentSz) == FTDI.FT_STATUS.FT_OK);
                 System.Threading.Thread.Sleep((int)LatencyTimer);
                 if (IsFtError)
                     return(false);
 
                 // 一部だけ書き込まれた場合は残りを再送する
-                if (readSz != 0)
+                if (sentSz != 0)
                 {
-                    WriteSz += readSz;
+                    WriteSz += sentSz;
                     if (WriteSz == total)
                         break;
 
-                    wkBuf = new byte[writeBuf.Length - readSz];
-                    Array.Copy(writeBuf, readSz, wkBuf, 0, wkBuf.Length);
+                    wkBuf = new byte[writeBuf.Length - sentSz];
+                    Array.Copy(writeBuf, sentSz, wkBuf, 0, wkBuf.Length);
                     writeBuf = wkBuf;
                 }
             }
@@ -307,10 +307,10 @@ namespace FT232TpiLib
 
             this.BufferClear();
 
-            byte[] retStr = this.ClkPulse(dataFrameBuf.Length);
+            byte[] rcvBits = this.ClkPulse(dataFrameBuf.Length);
             try
             {
-                Array.Copy(retStr, 0, dataFrameBuf, 0, dataFrameBuf.Length);
+                Array.Copy(rcvBits, 0, dataFrameBuf, 0, dataFrameBuf.Length);
             }
             catch
             {
@@ -349,10 +349,10 @@ namespace FT232TpiLib
 
         public byte ClkPulse()
         {
-            byte[] retStr = this.ClkPulse(1);
+            byte[] rcvBits = this.ClkPulse(1);
 
-            if (retStr != null)
-                return retStr[0];
+            if (rcvBits != null)
+                return rcvBits[0];
             else
                 return BIT_RCV_ERROR;
         }
@@ -383,11 +383,11 @@ namespace FT232TpiLib
             if (readBuf == null)
                 return null;
 
-            byte[] retStr = ConvertFromFtReadFormat(readBuf);
-            if (retStr == null || retStr.Length != count)
+            byte[] rcvBits = ConvertFromFtReadFormat(readBuf);
+            if (rcvBits == null || rcvBits.Length != count)
                 return null;
 
-            return retStr;
+            return rcvBits;
         }
     }
 }

@@ -13,15 +13,15 @@ namespace IntelHexFormat
         /// </summary>
         public static string[] ReadAllLines(string filepath)
         {
-            string[] o = null;
+            string[] lines = null;
             try
             {
-                o = File.ReadAllLines(filepath);
+                lines = File.ReadAllLines(filepath);
             }
             catch
             {
             }
-            return o;
+            return lines;
         }
 
         public static bool ArrayIsNullOrEmpty(Array ary)

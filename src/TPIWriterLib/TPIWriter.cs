@@ -244,8 +244,8 @@ namespace TPIWriterLib
             fttpi.BufferClear();
 
             // Register 0x33 takes the command: 0x14 here, 0x10 in ChipErase, 0x1D for word writes.
-            byte adrL = tpiCmd.SOUTtoIOReg(0x33);
-            fttpi.SendByte(adrL);
+            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            fttpi.SendByte(sout);
             fttpi.SendByte(0x14);
 
             //対象とするバイトアドレスを設定する       
@@ -270,8 +270,8 @@ namespace TPIWriterLib
 
             fttpi.BufferClear();
 
-            byte adrL = tpiCmd.SOUTtoIOReg(0x33);
-            fttpi.SendByte(adrL);
+            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            fttpi.SendByte(sout);
             fttpi.SendByte(0x10);
 
 
@@ -293,8 +293,8 @@ namespace TPIWriterLib
 
             fttpi.BufferClear();
 
-            byte adrL = tpiCmd.SOUTtoIOReg(0x33);
-            fttpi.SendByte(adrL);
+            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            fttpi.SendByte(sout);
             fttpi.SendByte(0x1d);
 
             //対象とするバイトアドレスを設定する   偶数バイト    
@@ -334,8 +334,8 @@ namespace TPIWriterLib
         {
             fttpi.BufferClear();
 
-            byte adrL = tpiCmd.SOUTtoIOReg(0x33);
-            fttpi.SendByte(adrL);
+            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            fttpi.SendByte(sout);
             fttpi.SendByte(0x1d);
 
             //対象とするバイトアドレスを設定する       
@@ -414,8 +414,8 @@ namespace TPIWriterLib
             fttpi.BufferClear();
             System.GC.Collect();
 
-            byte adrL = tpiCmd.SOUTtoIOReg(0x33);
-            fttpi.SendByte(adrL);
+            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            fttpi.SendByte(sout);
             fttpi.SendByte(0x1d);
 
             //対象とするバイトアドレスを設定する

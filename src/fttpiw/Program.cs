@@ -846,13 +846,13 @@ namespace fttpiw
                 Console.Write("Verify flash memory ...");
                 // Only the trimmed range is read back. The returned array starts at startAdrs,
                 // while the write buffer is indexed by absolute address.
-                byte[] readBayes = tpiWriter.ReadProgramMemory(startAdrs, byteLength);
-                if (readBayes == null)
+                byte[] readBytes = tpiWriter.ReadProgramMemory(startAdrs, byteLength);
+                if (readBytes == null)
                 {
                     AppClose("Flash memory read error.", ErrorCode.FT232_ReadError); // -- exit
                 }
 
-                VerifyMemory(writeBuffer, readBayes, startAdrs, byteLength);
+                VerifyMemory(writeBuffer, readBytes, startAdrs, byteLength);
                 Console.WriteLine();
             }
         }
@@ -937,17 +937,17 @@ namespace fttpiw
         // チェック
         private static void VerifyMemory(byte[] writeBuf, byte[] readBytes, int startAdrs, int length)
         {
-            int remise = 0;
+            int ngCount = 0;
             for (int i = startAdrs; i < (startAdrs + length); i++)
             {
                 if (writeBuf[i] != readBytes[i - startAdrs])
                 {
-                    remise++;
+                    ngCount++;
                     Console.WriteLine("Address WW-RR : {0:X4} {1:X2}-{2:X2}", i, writeBuf[i], readBytes[i - startAdrs]);
                 }
             }
 
-            Console.WriteLine("->Verify " + ((remise == 0) ? "OK" : "NG"));
+            Console.WriteLine("->Verify " + ((ngCount == 0) ? "OK" : "NG"));
         }
 
         #endregion
