@@ -30,7 +30,7 @@ namespace FT232TpiLib
         /// </summary>
         private static readonly byte[] BREAK_FRAME = new byte[12];
         private static readonly byte[] IDOL_BIT = new byte[] {1};
-        private static readonly byte[] IDOL_BIT_12 = new[] { (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1, (byte)1 };
+        private static readonly byte[] IDOL_BIT_12 = new byte[] { 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1, 1 };
 
         private readonly byte LatencyTimer;
         private readonly int ReadAvailableWait;
@@ -59,7 +59,7 @@ namespace FT232TpiLib
             ftdev.SetLatency(LatencyTimer);
 
             // Wait one latency period so the new timer is in effect before any transfer.
-            System.Threading.Thread.Sleep((int)LatencyTimer);
+            System.Threading.Thread.Sleep(LatencyTimer);
 
             ReadAvailableWait = ftLatencyTimer + ftAddReadAvailableWait;
         }
@@ -67,13 +67,13 @@ namespace FT232TpiLib
         public void BufferClear()
         {
             ftdev.Purge(FTDI.FT_PURGE.FT_PURGE_TX | FTDI.FT_PURGE.FT_PURGE_RX);
-            System.Threading.Thread.Sleep((int)LatencyTimer);
+            System.Threading.Thread.Sleep(LatencyTimer);
             IsFtError = false;
         }
         public void RxBufferClear()
         {
             ftdev.Purge(FTDI.FT_PURGE.FT_PURGE_RX);
-            System.Threading.Thread.Sleep((int)LatencyTimer);
+            System.Threading.Thread.Sleep(LatencyTimer);
             IsFtError = false;
         }
 
@@ -83,7 +83,7 @@ namespace FT232TpiLib
             byte[] setbits = new[] {bits};
             IsFtError = !(ftdev.Write(setbits, 1, ref i) == FTDI.FT_STATUS.FT_OK);
 
-            System.Threading.Thread.Sleep((int) LatencyTimer);
+            System.Threading.Thread.Sleep(LatencyTimer);
         }
 
 
@@ -122,7 +122,7 @@ namespace FT232TpiLib
 
             byte[] dataArray = this.ByteToBitArray(byteData);
             Array.Copy(dataArray, 0, dataFrameBuf, FIdx.Data, dataArray.Length);
-            dataFrameBuf[FIdx.Parity] = (byte)ParityBit(dataArray);
+            dataFrameBuf[FIdx.Parity] = ParityBit(dataArray);
 
             dataFrameBuf[FIdx.Stop] = dataFrameBuf[FIdx.Stop2] = 0x01;
 
@@ -200,7 +200,7 @@ namespace FT232TpiLib
             {
                 // 送信
                 IsFtError = !(ftdev.Write(writeBuf, writeBuf.Length, ref sentSz) == FTDI.FT_STATUS.FT_OK);
-                System.Threading.Thread.Sleep((int)LatencyTimer);
+                System.Threading.Thread.Sleep(LatencyTimer);
                 if (IsFtError)
                     return(false);
 
@@ -256,12 +256,12 @@ namespace FT232TpiLib
                 for (int i=0; i<10; i++)
                 {
                     IsFtError = !(ftdev.GetRxBytesAvailable(ref readSize) == FTDI.FT_STATUS.FT_OK);
-                    System.Threading.Thread.Sleep((int)LatencyTimer);
+                    System.Threading.Thread.Sleep(LatencyTimer);
                     if (IsFtError)
                         return null;
 
                     IsFtError = !(ftdev.Read(readBuf, readSize, ref readCount) == FTDI.FT_STATUS.FT_OK);
-                    System.Threading.Thread.Sleep((int)LatencyTimer);
+                    System.Threading.Thread.Sleep(LatencyTimer);
                     if (IsFtError)
                         return null;
 

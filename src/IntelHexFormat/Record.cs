@@ -173,7 +173,7 @@ namespace IntelHexFormat
             byte[] bary;
             string retStr;
             bary = new[] {HiByte(seg),LoByte(seg)};
-            retStr = Implode(Record.TypeID.SegmentRecord, (short)0, bary);
+            retStr = Implode(Record.TypeID.SegmentRecord, 0, bary);
 
             return retStr;
         }

@@ -160,7 +160,7 @@ namespace TPIWriterLib
         public static AvrInfo GetDeviceInfo(byte[] sigBytes, AvrInfo[] avrInfoList)
         {
             // バイト数判定
-            if ((sigBytes == null) || (sigBytes.Length != (int)AvrInfo.SIGNATURE_BYTE_SIZE))
+            if ((sigBytes == null) || (sigBytes.Length != AvrInfo.SIGNATURE_BYTE_SIZE))
             {
                 // Exactly three bytes are required; a shorter array would index past its end in
                 // the loop below, and a longer one is refused rather than compared on its first

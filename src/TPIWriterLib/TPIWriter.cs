@@ -66,7 +66,7 @@ namespace TPIWriterLib
             fttpi.BufferClear();
             fttpi.SetPortBits((byte)(FtPort.RESET | FtPort.MOSI));
             System.Threading.Thread.Sleep(10);
-            fttpi.SetPortBits((byte)(FtPort.MOSI));
+            fttpi.SetPortBits(FtPort.MOSI);
             System.Threading.Thread.Sleep(1);
             fttpi.ClkPulse(16);
             System.Threading.Thread.Sleep(10);
