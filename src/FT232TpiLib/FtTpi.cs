@@ -163,8 +163,7 @@ namespace FT232TpiLib
         {
             byte[] frame = this.MakeDataFrame(byteData);
 
-            bool ret = this.SendBitArray(frame);
-            return(ret);
+            return(this.SendBitArray(frame));
         }
         private bool SendBitArray(byte[] bitArray)
         {
@@ -217,8 +216,7 @@ namespace FT232TpiLib
                 }
             }
 
-            bool ret = WriteSz==total;
-            return ret;
+            return WriteSz==total;
         }
         /// <summary>
         /// Two port bytes per bit, clock low then high with data on MOSI, plus a final high byte;

@@ -114,16 +114,14 @@ namespace IntelHexFormat
             bool writeSegmentRecord = false;
             StringCollection sc = new StringCollection();
 
-            int recordBytes = dataCount;
-
             int length;
-            for (int i=0; i < datas.Length;  i += recordBytes)
+            for (int i=0; i < datas.Length;  i += dataCount)
             {
                 adrs = i % 0x10000;
                 
                 // セグメントレコード生成
-                // The first record in a new 64 KiB block starts below recordBytes in it.
-                if (adrs < recordBytes && 0 < i )
+                // The first record in a new 64 KiB block starts below dataCount in it.
+                if (adrs < dataCount && 0 < i )
                 {
                     segmentRecord = Record.BuildSegmentRecord(i - adrs);
                     if (segmentRecord == null)
@@ -135,7 +133,7 @@ namespace IntelHexFormat
                 }
 
                 // データレコード生成
-                length = Math.Min(recordBytes, datas.Length-i);
+                length = Math.Min(dataCount, datas.Length-i);
                 for (int j=length-2;0<=j; j -= 2)
                 {
                     if ( (datas[i+j] & datas[i+j+1])!=0xFF)
@@ -168,9 +166,7 @@ namespace IntelHexFormat
             Fn.SafeScAdd(sc, Record.BuildEndRecord());
 
             // 配列に直して返す。
-            string[] resultLines = Fn.ScToArray(sc);
-
-            return(resultLines);
+            return(Fn.ScToArray(sc));
         }
 
     }

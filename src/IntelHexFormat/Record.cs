@@ -125,11 +125,7 @@ namespace IntelHexFormat
                 chkSum = 0x100 - chkSum;
             }
 
-            string retStr = Record.Mark + sb.ToString() + chkSum.ToString("X2");
-            
-            sb = null;
-
-            return(retStr);
+            return(Record.Mark + sb.ToString() + chkSum.ToString("X2"));
         }
 
         /// <summary>
@@ -154,9 +150,7 @@ namespace IntelHexFormat
             if (adjustLength==0)
                 return null;
 
-            string retStr = Implode(Record.TypeID.DataRecord, adrs, dataBytes, idxStart, adjustLength);
-
-            return retStr;
+            return Implode(Record.TypeID.DataRecord, adrs, dataBytes, idxStart, adjustLength);
         }
         public static string BuildEndRecord()
         {
@@ -170,12 +164,7 @@ namespace IntelHexFormat
                 return null;
             short seg = (short)(offsetAdrs>>4);
 
-            byte[] bary;
-            string retStr;
-            bary = new[] {HiByte(seg),LoByte(seg)};
-            retStr = Implode(Record.TypeID.SegmentRecord, 0, bary);
-
-            return retStr;
+            return Implode(Record.TypeID.SegmentRecord, 0, new[] {HiByte(seg),LoByte(seg)});
         }
 
         /// <summary>

@@ -261,11 +261,10 @@ namespace TPIWriterLib
         private static int GetFlashSizeFromSigByte(byte sigByteFlash)
         {
             // 2 ^ x * 1024
-            int sizeByte = (int)(Math.Pow(2, (sigByteFlash - 0x90)) * 1024);
             // The second signature byte encodes size as 2^(b - 0x90) KB: 0x90 gives 1024 bytes and
             // 0x8F gives 512. The default FF gives 2^111 KB, which exceeds int, and the cast
             // result is unspecified.
-            return sizeByte;
+            return (int)(Math.Pow(2, (sigByteFlash - 0x90)) * 1024);
         }
         #endregion
     }

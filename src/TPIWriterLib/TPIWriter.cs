@@ -89,9 +89,7 @@ namespace TPIWriterLib
             byte rcvCSS;
             var rcvStatus = fttpi.WaitFrameRcv(out rcvCSS);
             // Bit 1 of the status register must be set for NVM access to be on.
-            bool NVMEnableStatus = (rcvStatus == RcvCode.Ok) && ((rcvCSS & 0x02)==0x02);
-
-            return NVMEnableStatus;
+            return (rcvStatus == RcvCode.Ok) && ((rcvCSS & 0x02)==0x02);
         }
 
         public void ProgrammingDisable()
@@ -228,9 +226,7 @@ namespace TPIWriterLib
                 // that counts as failure.
                 isWaiting = ((rcvBit & 0x80) == 0x80);
             }
-            bool retVal = !isWaiting;
-            
-            return retVal;
+            return !isWaiting;
         }
 
         /// <summary>

@@ -28,17 +28,13 @@ namespace TPIWriterLib
         public byte SLDCS(byte regAdrsCSS)
         {
             // Low bits pick the control/status register; only 0 to 2 are meant.
-            byte cmd8 = (byte)(0x80 | regAdrsCSS); 
- 
-            return cmd8;
+            return (byte)(0x80 | regAdrsCSS);
         }
 
         // TPI command: SSTCS（8bits命令）
         public byte SSTCS(byte regAdrsCSS)
         {
-            byte cmd8 = (byte)(0xC0 | regAdrsCSS);
-
-            return cmd8;
+            return (byte)(0xC0 | regAdrsCSS);
         }
 
         // TPI command: SSTPR（16bits命令）
@@ -46,9 +42,7 @@ namespace TPIWriterLib
         {
             byte sstpr0 = 0x68;
             // SSTPR sends the pointer low byte with 0x68 and the high byte with 0x69.
-            byte[] cmd16 = new byte[4] { sstpr0, (byte)(dataAdrs & 0xff), (byte)(sstpr0|0x01), (byte)(dataAdrs >> 8 & 0xff)};
-
-            return cmd16;
+            return new byte[4] { sstpr0, (byte)(dataAdrs & 0xff), (byte)(sstpr0|0x01), (byte)(dataAdrs >> 8 & 0xff)};
         }
 
         // TPI command: SLD（8bits命令）
@@ -81,18 +75,14 @@ namespace TPIWriterLib
             byte cmd8 = 0x10;
             // A 6-bit I/O address is split: bits 5..4 go to 6..5 and bits 3..0 stay, so 0x32 gives
             // 0x72.
-            byte cmd8bis = (byte)(cmd8 | (regAdrsNvm&0x30)<<1 | (regAdrsNvm&0x0f)); 
-
-            return cmd8bis;
+            return (byte)(cmd8 | (regAdrsNvm&0x30)<<1 | (regAdrsNvm&0x0f));
         }
         // TPI command: SOUT to IO Reg（8bits命令）
 
         public byte SOUTtoIOReg(byte regAdrsNvm)
         {
             byte cmd8 = 0x90;
-            byte cmd8bis = (byte)(cmd8 | (regAdrsNvm & 0x30) << 1 | (regAdrsNvm & 0x0f));
-
-            return cmd8bis;
+            return (byte)(cmd8 | (regAdrsNvm & 0x30) << 1 | (regAdrsNvm & 0x0f));
         }
 
     }

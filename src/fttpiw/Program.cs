@@ -160,8 +160,7 @@ namespace fttpiw
             // Unprogrammed lock bits read as 1, so any masked bit at 0 means a lock is set.
             if ((lockByte & avrdev.LockMask) != avrdev.LockMask)
             {
-                string sLockBits = ByteToStrBits(lockByte, avrdev.LockMask);
-                Console.WriteLine("Locked device : Lock bits = " + sLockBits);
+                Console.WriteLine("Locked device : Lock bits = " + ByteToStrBits(lockByte, avrdev.LockMask));
             }
             
             Console.WriteLine();
@@ -417,9 +416,7 @@ namespace fttpiw
                 }
             }
 
-            String[] handBack = ScToArray(filepaths);
-
-            return handBack;
+            return ScToArray(filepaths);
         }
 
         /// <summary>
@@ -473,9 +470,7 @@ namespace fttpiw
             }
 
 
-            string[] result = ScToArray(ctOption);
-
-            return result;
+            return ScToArray(ctOption);
         }
 
         /// <summary>
@@ -499,9 +494,7 @@ namespace fttpiw
             }
 
 
-            String[] str = ScToArray(cmdOptions);
-
-            return str;
+            return ScToArray(cmdOptions);
         }
 
         /// <summary>
@@ -1139,10 +1132,9 @@ namespace fttpiw
 
             try
             {
-                String[] ftt = fuseTxtLines;
                 bool isAvrDevice = false;
                 bool fuseHead = false;
-                foreach (String ln in ftt)
+                foreach (String ln in fuseTxtLines)
                 {
                     string txt = ln.TrimEnd();
 
