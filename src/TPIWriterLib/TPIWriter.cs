@@ -83,20 +83,20 @@ namespace TPIWriterLib
             {
                 fttpi.SendByte(TpiCmd.NVM_PROGRAM_ENABLE_KEY[i]);
             }
-            dataToSend = tpiCmd.SLDCS(0x00);
+            dataToSend = tpiCmd.SLDCS(RegAdrs.CSS.TPISR);
             fttpi.SendByte(dataToSend);
 
             byte rcvCSS;
             var rcvStatus = fttpi.WaitFrameRcv(out rcvCSS);
             // Bit 1 of the status register must be set for NVM access to be on.
-            return (rcvStatus == RcvCode.Ok) && ((rcvCSS & 0x02)==0x02);
+            return (rcvStatus == RcvCode.Ok) && ((rcvCSS & Rb.NVMEN)==Rb.NVMEN);
         }
 
         public void ProgrammingDisable()
         {
             fttpi.BufferClear();
 
-            byte dataToSend = tpiCmd.SSTCS(0x00);
+            byte dataToSend = tpiCmd.SSTCS(RegAdrs.CSS.TPISR);
             fttpi.SendByte(dataToSend);
             dataToSend = 0x00;
             fttpi.SendByte(dataToSend);
@@ -123,7 +123,7 @@ namespace TPIWriterLib
             fttpi.GuardTime = pulseCount;
 
             // SSTCS（8bits命令）SSTPR（16bits命令)
-            byte regGuardTime = tpiCmd.SSTCS(0x02);
+            byte regGuardTime = tpiCmd.SSTCS(RegAdrs.CSS.TPIPCR);
             fttpi.SendByte(regGuardTime);
             fttpi.SendByte(guardSetting);
         }
@@ -136,10 +136,10 @@ namespace TPIWriterLib
         {
             fttpi.BufferClear();
 
-            byte[] signAdrs = tpiCmd.SSTPR(0x3fc0);
+            byte[] signAdrs = tpiCmd.SSTPR(DataAdrs.DevIdBits);
             fttpi.SendBytes(signAdrs);
 
-            byte[] rcvData = new byte[3];
+            byte[] rcvData = new byte[AvrInfo.SIGNATURE_BYTE_SIZE];
             byte sldi = tpiCmd.SLDI();
             for (int i=0; i<rcvData.Length; i++)
             {
@@ -162,7 +162,7 @@ namespace TPIWriterLib
             fttpi.BufferClear();
             TPIWriter.IsCommError = false;
 
-            byte[] oscCalAdrs = tpiCmd.SSTPR(0x3f80);
+            byte[] oscCalAdrs = tpiCmd.SSTPR(DataAdrs.OscCalBits);
             fttpi.SendBytes(oscCalAdrs);
 
             // The length comes from the target info, so SetTargetAvrInfo must be called first.
@@ -189,7 +189,7 @@ namespace TPIWriterLib
             fttpi.BufferClear();
             TPIWriter.IsCommError = false;
 
-            byte[] fuseAdrs = tpiCmd.SSTPR(0x3f40);
+            byte[] fuseAdrs = tpiCmd.SSTPR(DataAdrs.ConfigBits);
             fttpi.SendBytes(fuseAdrs);
 
             var sldi = tpiCmd.SLDI();
@@ -212,7 +212,7 @@ namespace TPIWriterLib
         /// <returns>完了状態(true:正常完了)</returns>
         private bool WaitBusy()
         {
-            var regNvm = tpiCmd.SINfromIOReg(0x32);
+            var regNvm = tpiCmd.SINfromIOReg(RegAdrs.NVM.NVMCSR);
 
             byte rcvBit;
             bool isWaiting = true;
@@ -224,7 +224,7 @@ namespace TPIWriterLib
                     return false;
                 // Bit 7 of the I/O register at 0x32 is polled, 10 tries at most; still set after
                 // that counts as failure.
-                isWaiting = ((rcvBit & 0x80) == 0x80);
+                isWaiting = ((rcvBit & Rb.NVMBSY) == Rb.NVMBSY);
             }
             return !isWaiting;
         }
@@ -240,9 +240,9 @@ namespace TPIWriterLib
             fttpi.BufferClear();
 
             // Register 0x33 takes the command: 0x14 here, 0x10 in ChipErase, 0x1D for word writes.
-            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            byte sout = tpiCmd.SOUTtoIOReg(RegAdrs.NVM.NVMCMD);
             fttpi.SendByte(sout);
-            fttpi.SendByte(0x14);
+            fttpi.SendByte(NvmCmd.SECTION_ERASE);
 
             //対象とするバイトアドレスを設定する       
             var sstpr = tpiCmd.SSTPR(dataAdrs + 1);   //奇数を格納する。
@@ -266,9 +266,9 @@ namespace TPIWriterLib
 
             fttpi.BufferClear();
 
-            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            byte sout = tpiCmd.SOUTtoIOReg(RegAdrs.NVM.NVMCMD);
             fttpi.SendByte(sout);
-            fttpi.SendByte(0x10);
+            fttpi.SendByte(NvmCmd.CHIP_ERASE);
 
 
             var sstpr = tpiCmd.SSTPR(dataAdrs: 0x4001);
@@ -284,17 +284,17 @@ namespace TPIWriterLib
 
         public bool WriteFuseByte(byte data)
         {
-            if (!this.SectionErase(0x3f40))
+            if (!this.SectionErase(DataAdrs.ConfigBits))
                 return(false);
 
             fttpi.BufferClear();
 
-            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            byte sout = tpiCmd.SOUTtoIOReg(RegAdrs.NVM.NVMCMD);
             fttpi.SendByte(sout);
-            fttpi.SendByte(0x1d);
+            fttpi.SendByte(NvmCmd.WORD_WRITE);
 
             //対象とするバイトアドレスを設定する   偶数バイト    
-            var sstpr = tpiCmd.SSTPR(0x3f40);   
+            var sstpr = tpiCmd.SSTPR(DataAdrs.ConfigBits);   
             fttpi.SendBytes(sstpr);
 
             byte sstI = tpiCmd.SSTI();
@@ -311,7 +311,7 @@ namespace TPIWriterLib
             fttpi.BufferClear();
             TPIWriter.IsCommError = false;
 
-            byte[] lockBitAdrs = tpiCmd.SSTPR(0x3f00);
+            byte[] lockBitAdrs = tpiCmd.SSTPR(DataAdrs.LockBits);
             fttpi.SendBytes(lockBitAdrs);
 
             var sldI = tpiCmd.SLDI();
@@ -330,12 +330,12 @@ namespace TPIWriterLib
         {
             fttpi.BufferClear();
 
-            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            byte sout = tpiCmd.SOUTtoIOReg(RegAdrs.NVM.NVMCMD);
             fttpi.SendByte(sout);
-            fttpi.SendByte(0x1d);
+            fttpi.SendByte(NvmCmd.WORD_WRITE);
 
             //対象とするバイトアドレスを設定する       
-            var sstpr = tpiCmd.SSTPR(0x3f00);
+            var sstpr = tpiCmd.SSTPR(DataAdrs.LockBits);
             fttpi.SendBytes(sstpr);
 
             byte sstI = tpiCmd.SSTI();
@@ -363,7 +363,7 @@ namespace TPIWriterLib
             System.GC.Collect();
 
             //対象とするバイトアドレスを設定する           
-            byte[] startAddrs = tpiCmd.SSTPR(0x4000 + startByteAdrs);
+            byte[] startAddrs = tpiCmd.SSTPR(DataAdrs.FlashProgramMemory + startByteAdrs);
             fttpi.SendBytes(startAddrs);
 
             sw.Reset();
@@ -404,18 +404,18 @@ namespace TPIWriterLib
             }
 
             //フラッシュメモリのデータを消去する
-            if (!this.SectionErase(0x4000))
+            if (!this.SectionErase(DataAdrs.FlashProgramMemory))
                 return false;
 
             fttpi.BufferClear();
             System.GC.Collect();
 
-            byte sout = tpiCmd.SOUTtoIOReg(0x33);
+            byte sout = tpiCmd.SOUTtoIOReg(RegAdrs.NVM.NVMCMD);
             fttpi.SendByte(sout);
-            fttpi.SendByte(0x1d);
+            fttpi.SendByte(NvmCmd.WORD_WRITE);
 
             //対象とするバイトアドレスを設定する
-            var sstpr = tpiCmd.SSTPR(0x4000);
+            var sstpr = tpiCmd.SSTPR(DataAdrs.FlashProgramMemory);
             fttpi.SendBytes(sstpr);
 
             byte sstI = tpiCmd.SSTI();
@@ -430,7 +430,7 @@ namespace TPIWriterLib
             bool seqAddrUpdate = false;
 
             int i = 0;
-            int adrs = 0x4000;
+            int adrs = DataAdrs.FlashProgramMemory;
             while(i<datas.Length && isOk!=false)
             {
                 // Words of 0xFF 0xFF are skipped because erase leaves them set, and the pointer is

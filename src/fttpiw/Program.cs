@@ -92,8 +92,8 @@ namespace fttpiw
             GC.Collect();
 
             // go and stop act on the reset line and exit without entering programming mode.
-            if (App.options.Contains("go")) { AvrExec(true); } // -- exit -- //
-            if (App.options.Contains("stop")) { AvrExec(false); } // -- exit -- //
+            if (App.options.Contains(AvrCmd.GO)) { AvrExec(true); } // -- exit -- //
+            if (App.options.Contains(AvrCmd.STOP)) { AvrExec(false); } // -- exit -- //
 
             bool isPGEnable = false;
 
@@ -285,7 +285,7 @@ namespace fttpiw
                 Console.WriteLine("FT232 close");
             }
 
-            Environment.Exit(0);
+            Environment.Exit((int)ErrorCode.NormalTermination);
         }
 
         #endregion
@@ -487,7 +487,7 @@ namespace fttpiw
             foreach (String s in args)
             {
                 ss = s.ToLower();
-                if ( (ss.StartsWith("-")) || (ss == "go") || (ss == "stop") )
+                if ( (ss.StartsWith("-")) || (ss == AvrCmd.GO) || (ss == AvrCmd.STOP) )
                 {
                     SafeScAdd(cmdOptions, ss);
                 }
@@ -616,7 +616,7 @@ namespace fttpiw
 
                     // The latency is accepted only in 0..16; a value out of range keeps the
                     // previous one.
-                    if ((0 <= latency)&&(latency <= 16)) App.ftLatencyTimer = latency;
+                    if ((0 <= latency)&&(latency <= App.FT_LATENCYTIMER_DEFAULT)) App.ftLatencyTimer = latency;
                 }
                 else if (s.StartsWith("-ftw"))
                 {
@@ -652,11 +652,11 @@ namespace fttpiw
                 {
                     App.avrName = s.Substring(2);
                 }
-                else if (s == "go")
+                else if (s == AvrCmd.GO)
                 {
                     SafeScAdd(App.options, s);
                 }
-                else if (s == "stop")
+                else if (s == AvrCmd.STOP)
                 {
                     SafeScAdd(App.options, s);
                 }
@@ -673,7 +673,7 @@ namespace fttpiw
 
         private static int GetRecordByteCount(string sn) // -rp
         {
-            int n = 16;
+            int n = IntelHexFormat.Record.DEFAULT_DATACOUNT;
 
             if (String.IsNullOrEmpty(sn)) return n;
 
@@ -687,7 +687,7 @@ namespace fttpiw
 
             // An absent value gives 16 and an unparsable value keeps 16. Values of 0 or less, or
             // above 255, become 255. Example: -rp32 gives 32 and -rp0 gives 255.
-            if ((n <= 0) || (255 < n)) n = 255;
+            if ((n <= 0) || (IntelHexFormat.Record.MAX_DATACOUNT < n)) n = IntelHexFormat.Record.MAX_DATACOUNT;
 
             return n;
         }
@@ -965,7 +965,7 @@ namespace fttpiw
                     bool isSuccess = tpiWriter.WriteFuseLowBits(writeByte);
                     if (!isSuccess)
                     {
-                        Console.WriteLine("Communication Error.");
+                        Console.WriteLine(TPIWriter.COMM_ERROR_MES);
                     }
                 }
 
@@ -1002,7 +1002,7 @@ namespace fttpiw
                     bool isSuccess = tpiWriter.WriteLockBits(writeByte);
                     if (!isSuccess)
                     {
-                        Console.WriteLine("Communication Error.");
+                        Console.WriteLine(TPIWriter.COMM_ERROR_MES);
                     }
                 }
 
@@ -1086,7 +1086,7 @@ namespace fttpiw
 
                 if (TPIWriter.IsCommError)
                 {
-                    Console.WriteLine("Communication Error.");
+                    Console.WriteLine(TPIWriter.COMM_ERROR_MES);
                 }
                 
                 Console.WriteLine();
